@@ -179,7 +179,7 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.ViewModels
                                     // Rotate predicted point back by r2-r1 to see where it lies w/o rotation,
                                     // Rotate predicted point by r2 to see where it will be trimmed when rotated.
                                     newRotation = lastRotation + r2l1rotationDelta;
-                                    Matrix matrix = new Matrix();
+                                    Matrix matrix = Matrix.Identity;
 
                                     //start by figuring out where the boundaries in the prev (second last) frame are when transformed to the absolute coordinate system
                                     //we only need to project one dimension, since we are pivoting about the center of the frames
@@ -214,14 +214,14 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.ViewModels
                                     }
 
                                     // Code to rotate at a point - use for both the boundary points - One frame has not been rotated matrix style, so do the matrix style rotation here
-                                    matrix = new Matrix();
+                                    matrix = Matrix.Identity;
                                     // WPF Matrix.RotateAt takes degrees and turns each edge point
                                     // about its own frame centre by that frame's rotation.
                                     matrix.RotateAt(prevFrame.Rotation.Degrees, prevFrame.Origin.X.Value.Micrometers, prevFrame.Origin.Y.Value.Micrometers);
                                     lf_rotated_boundary_first = matrix.Transform(lf_rotated_boundary_first);
                                     lf_rotated_boundary_second = matrix.Transform(lf_rotated_boundary_second);
 
-                                    matrix = new Matrix();
+                                    matrix = Matrix.Identity;
                                     matrix.RotateAt(lastFrame.Rotation.Degrees, newPosition.X.Value.Micrometers, newPosition.Y.Value.Micrometers);// rotate the lastFrame by its angle
                                     sndlf_rotated_boundary_first = matrix.Transform(sndlf_rotated_boundary_first);
                                     sndlf_rotated_boundary_second = matrix.Transform(sndlf_rotated_boundary_second);
@@ -236,7 +236,7 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.ViewModels
                                     //this time we are rotating with the newFrameToBe, rotation = the relative delta we want
                                     double posX = newPosition.X.Value.Micrometers;
                                     double posY = newPosition.Y.Value.Micrometers;
-                                    matrix = new Matrix();
+                                    matrix = Matrix.Identity;
                                     // Turning the last origin about the pivot by the rotation step
                                     // gives the new offset. This replaces the straight-line delta
                                     // from above.
