@@ -20,13 +20,14 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Tests
         public readonly MessageService Messages = new MessageService();
         public readonly JobDirector Jobs = new JobDirector();
         public readonly MicroscopeManager Microscope = new MicroscopeManager { IsConnected = true, CurrentStagePosition = At(0, 0) };
+        public readonly DispatcherService Dispatcher = new DispatcherService();
         public readonly ArrayTomoPlugin Plugin;
 
         public Host()
         {
             Selection = new SelectionService(Layers);
             Plugin = new ArrayTomoPlugin(Messages, Selection, Layers, Viewer, Application, new AnnotationManager(Layers), new TileLayerManager(Layers),
-                Microscope, new DispatcherService(), new AcquisitionRequestService(Layers, Jobs), Jobs, new TileLayerCreationService());
+                Microscope, Dispatcher, new AcquisitionRequestService(Layers, Jobs), Jobs, new TileLayerCreationService());
             Application.CurrentProject = new object();
         }
 
@@ -73,11 +74,17 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Tests
             return tileArray;
         }
 
-        public static void WaitFor(Func<bool> condition)
+        /// <summary>Checks under the dispatcher's lock, so a change applied after the debounce is whole.</summary>
+        public void WaitFor(Func<bool> condition)
         {
             var watch = Stopwatch.StartNew();
-            while (!condition() && watch.ElapsedMilliseconds < 10000)
+            while (watch.ElapsedMilliseconds < 10000)
+            {
+                lock (Dispatcher.Lock)
+                    if (condition())
+                        return;
                 Thread.Sleep(20);
+            }
         }
     }
 }

@@ -83,7 +83,7 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Tests
             var host = new Host();
             var tileArray = host.ThreeFramesAndTileSetArray();
             host.Plugin.TileSetArrayControlViewModel.LastFrame = 1;
-            Host.WaitFor(() => tileArray.Layers.Count == 2);
+            host.WaitFor(() => tileArray.Layers.Count == 2);
             var move = host.Plugin.MoveViewControlViewModel;
             List<ILayer> frameLayers = host.Layers.GetAllLayers().OfType<IAnnotationLayer>().Cast<ILayer>().ToList();
 
@@ -111,7 +111,7 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Tests
 
             panel.IncrementCommand.Execute(IncrementerOption.IncreaseLast);
             panel.IncrementCommand.Execute(IncrementerOption.IncreaseLast);
-            Host.WaitFor(() => tileArray.Layers.Count == 3);
+            host.WaitFor(() => tileArray.Layers.Count == 3);
             var last = (ITileLayer)tileArray.Layers[2];
             Assert.Equal(300, last.Origin.X.Value.Micrometers, 6);
             Assert.Equal(-50, last.Origin.Y.Value.Micrometers, 6);
@@ -119,14 +119,14 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Tests
             foreach (TileLayer tileSet in tileArray.Layers)
                 tileSet.HasAcquiredTiles = true;
             panel.LastFrame = 0;
-            Host.WaitFor(() => panel.LastFrame == 2);
+            host.WaitFor(() => panel.LastFrame == 2);
             Assert.Equal(2, panel.LastFrame);
             Assert.Equal(3, tileArray.Layers.Count);
             Assert.StartsWith("Confirm Delete", host.LastMessage);
 
             host.Messages.Answers.Enqueue("Yes");
             panel.LastFrame = 1;
-            Host.WaitFor(() => tileArray.Layers.Count == 2);
+            host.WaitFor(() => tileArray.Layers.Count == 2);
             Assert.DoesNotContain(last, tileArray.Layers);
         }
 
@@ -144,7 +144,7 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Tests
 
             host.Messages.Answers.Enqueue("OK");
             panel.ResetContainedTilesetsCommand.Execute(null);
-            Host.WaitFor(() => !tileSet.HasAcquiredTiles);
+            host.WaitFor(() => !tileSet.HasAcquiredTiles);
             Assert.False(tileSet.HasAcquiredTiles);
         }
 
@@ -194,7 +194,7 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Tests
             var tileArray = host.ThreeFramesAndTileSetArray();
             var panel = host.Plugin.TileSetArrayControlViewModel;
             panel.LastFrame = 1;
-            Host.WaitFor(() => tileArray.Layers.Count == 2);
+            host.WaitFor(() => tileArray.Layers.Count == 2);
             var first = (TileLayer)tileArray.Layers[0];
             var second = (TileLayer)tileArray.Layers[1];
             host.Selection.SelectLayer(first);

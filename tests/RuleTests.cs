@@ -68,7 +68,7 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Tests
             var tileArray = host.ThreeFramesAndTileSetArray();
             var panel = host.Plugin.TileSetArrayControlViewModel;
             panel.LastFrame = 2;
-            Host.WaitFor(() => tileArray.Layers.Count == 3);
+            host.WaitFor(() => tileArray.Layers.Count == 3);
 
             panel.LastFrame = 3;
             panel.IncrementCommand.Execute(IncrementerOption.DecreaseFirst);
@@ -76,17 +76,17 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Tests
             Assert.Equal(new[] { 0, 2, 2 }, new[] { panel.FirstFrame, panel.LastFrame, panel.FrameCount });
 
             panel.FirstFrame = 2;
-            Host.WaitFor(() => tileArray.Layers.Count == 1);
+            host.WaitFor(() => tileArray.Layers.Count == 1);
             var kept = (ITileLayer)tileArray.Layers.Single();
             Assert.Equal(300, kept.Origin.X.Value.Micrometers, 6);
 
             panel.FirstFrame = 0;
-            Host.WaitFor(() => tileArray.Layers.Count == 3);
+            host.WaitFor(() => tileArray.Layers.Count == 3);
             Assert.Equal(new[] { 300.0, 200, 100 }, tileArray.Layers.Cast<ITileLayer>().Select(t => Math.Round(t.Origin.X.Value.Micrometers, 6)));
 
             ((TileLayer)tileArray.Layers[2]).HasAcquiredTiles = true;
             panel.FirstFrame = 2;
-            Host.WaitFor(() => panel.FirstFrame == 0);
+            host.WaitFor(() => panel.FirstFrame == 0);
             Assert.Equal(0, panel.FirstFrame);
             Assert.Equal(3, tileArray.Layers.Count);
         }
