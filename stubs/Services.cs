@@ -81,7 +81,6 @@ namespace Rendario.Applications.Perseus.Plugin.Interfaces.Services
         ViewerDragData ViewerSelectedDragArea { get; }
         event EventHandler AreaSelectionMade;
         Position ViewCenter { get; }
-        Angle ViewRotation { get; }
         void MoveView(Position center, Angle rotation);
     }
 
