@@ -169,7 +169,6 @@ namespace Rendario.Applications.Perseus.Plugin.Interfaces.Services
 
         public void SelectLayer(ILayer layer)
         {
-            if (CurrentLayer == layer) return;
             CurrentLayer = layer;
             Console.WriteLine("[selection] " + (layer == null ? "nothing" : layer.DisplayName));
             if (CurrentLayerChanged != null) CurrentLayerChanged(this, EventArgs.Empty);

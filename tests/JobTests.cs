@@ -105,13 +105,17 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Tests
         public void RangeSlidersAddAndRemoveTileSetsAcrossFrames()
         {
             var host = new Host();
-            var tileArray = host.ThreeFramesAndTileSetArray();
+            host.NewSampleArray();
+            host.AddFrame();
+            host.AddFrame();
+            var tileArray = host.Layers.FindParent(host.NewTileSetArray().Guid);
             var panel = host.Plugin.TileSetArrayControlViewModel;
             Assert.Equal(2, panel.AvailableFrames);
 
             panel.IncrementCommand.Execute(IncrementerOption.IncreaseLast);
             panel.IncrementCommand.Execute(IncrementerOption.IncreaseLast);
             host.WaitFor(() => tileArray.Layers.Count == 3);
+            Assert.Equal(2, panel.LastFrame);
             var last = (ITileLayer)tileArray.Layers[2];
             Assert.Equal(300, last.Origin.X.Value.Micrometers, 6);
             Assert.Equal(-50, last.Origin.Y.Value.Micrometers, 6);
