@@ -38,7 +38,7 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Manager
 
         private void LayerRemoved(object sender, LayerEventArgs e)
         {
-            foreach (IAnnotationLayer frame in layersManagerService.GetAllLayers().OfType<IAnnotationLayer>().Where(l => GetArrayTomoLayerType(l) == ArrayTomoLayerType.Frame))
+            foreach (IAnnotationLayer frame in GetAllFrames())
             {
                 ObservableCollection<LayerData> layers = frameDataCache.GetParameters(frame).Layers;
                 foreach (LayerData data in layers.Where(item => item.LayerGuid == e.Layer.Guid).ToList())
