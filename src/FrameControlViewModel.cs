@@ -90,7 +90,7 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.ViewModels
         private void LayerSelectionChanged(object sender, EventArgs e)
         {
             // This runs on every selection change. A selection that is not a frame clears the flag
-            // but keeps the earlier subscription.
+            // and drops the earlier subscription.
             IsArrayTomoFrame = this.arrayTomoHelper.GetArrayTomoLayerType(this.selectionService.CurrentLayer) == ArrayTomoLayerType.Frame;
             if (this.IsArrayTomoFrame)
             {
@@ -110,6 +110,8 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.ViewModels
                     FrameRotation = lastSelectedFrame.Rotation;
                 }
             }
+            else if (lastSelectedFrame != null)
+                lastSelectedFrame.PropertyChanged -= FrameOnPropertyChanged;
         }
 
         private void FrameOnPropertyChanged(object sender, PropertyChangedEventArgs e)

@@ -75,6 +75,11 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Tests
 
             host.Selection.SelectLayer(host.Layers.FindParent(first.Guid));
             Assert.False(panel.IsArrayTomoFrame);
+
+            var note = new AnnotationLayer { Rotation = Angle.FromDegrees(5) };
+            host.Selection.SelectLayer(note);
+            first.Rotation = Angle.FromDegrees(60);
+            Assert.Equal(5, note.Rotation.Degrees);
         }
 
         [Fact]
