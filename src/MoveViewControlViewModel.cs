@@ -127,8 +127,10 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.ViewModels
                 else if (currentLayer is ITileLayer)
                 {
                     ITileLayer tile = currentLayer as ITileLayer;
-                    ILayerGroup parentGroup = layersManagerService.FindParent(tile.Guid);
-                    int tileIndex = parentGroup.Layers.IndexOf(tile);
+                    // GotoSpot steps from the frame that holds the tile set, so the limits are that
+                    // frame's place in the frame group, not the tile set's place in its array.
+                    ILayerGroup parentGroup = arrayTomoHelper.GetFrameGroup(tile);
+                    int tileIndex = parentGroup.Layers.IndexOf(arrayTomoHelper.FindFrameThatHasTileLayer(tile));
                     CanMoveBack = tileIndex != 0;
                     CanMoveForward = tileIndex != parentGroup.Layers.Count - 1;
                 }

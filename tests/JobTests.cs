@@ -104,6 +104,17 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Tests
             move.GotoPreviousSpotCommand.Execute(null);
             Assert.Same(frameLayers[0], host.Selection.CurrentLayer);
             Assert.Equal(0, host.Viewer.ViewCenter.X.Value.Micrometers, 6);
+
+            // The lower slider appends the tile set of frame 0 after the one of frame 1.
+            var panel = host.Plugin.TileSetArrayControlViewModel;
+            host.Selection.SelectLayer(tileArray);
+            panel.FirstFrame = 1;
+            host.WaitFor(() => tileArray.Layers.Count == 1);
+            panel.FirstFrame = 0;
+            host.WaitFor(() => tileArray.Layers.Count == 2);
+            host.Selection.SelectLayer(tileArray.Layers[1]);
+            Assert.False(move.CanMoveBack);
+            Assert.True(move.CanMoveForward);
         }
 
         [Fact]
