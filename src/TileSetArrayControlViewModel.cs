@@ -506,15 +506,15 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.ViewModels
 
                 ILayerGroup frameGroup = arrayTomoHelper.GetFrameGroup(currentLayer);
 
-                // LastFrame is set before FirstFrame because each setter validates against the
-                // other. FirstFrame must be <= LastFrame, so setting FirstFrame first could be
-                // rejected while LastFrame still holds the previous group's value.
+                // AvailableFrames is assigned before the range, so the LastFrame setter checks
+                // against this group's limit. The result is a zero-based maximum index: 10 frames
+                // give 9.
+                AvailableFrames = frameGroup.Layers.Count - 1;
+                // Each setter validates against the other, so FirstFrame drops to 0 first; then
+                // neither end is rejected against the previous group's range.
+                FirstFrame = 0;
                 LastFrame = FindIndexOfLastTileset(frameGroup, tilesetArrayGroup.Guid);
                 FirstFrame = FindIndexOfFirstTileset(frameGroup, tilesetArrayGroup.Guid);
-                // AvailableFrames is assigned after the range, so the LastFrame setter above still
-                // checks against the previous limit (int.MaxValue when nothing was selected
-                // before). The result is a zero-based maximum index: 10 frames give 9.
-                AvailableFrames = frameGroup.Layers.Count - 1;
 
                 UpdateCanAcquireAllTilesets();
             }

@@ -91,6 +91,33 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Tests
             Assert.Equal(3, tileArray.Layers.Count);
         }
 
+        /// <summary>
+        /// Frames 2000 µm apart, so each drag lies in one frame. Each array's range is shown whole,
+        /// after an array whose first frame is higher or whose sample array has fewer frames.
+        /// </summary>
+        [Fact]
+        public void SlidersShowTheRangeOfEachArraySelected()
+        {
+            var host = new Host();
+            var panel = host.Plugin.TileSetArrayControlViewModel;
+            host.NewSampleArray().Origin = Host.At(10000, 0);
+            ILayerGroup single = host.Layers.FindParent(host.NewTileSetArray(10000, 0).Guid);
+            var frames = new[] { host.NewSampleArray(), host.AddFrame(), host.AddFrame() };
+            for (int i = 0; i < frames.Length; i++)
+                frames[i].Origin = Host.At(2000 * i, 0);
+            ILayerGroup late = host.Layers.FindParent(host.NewTileSetArray(4000, 0).Guid);
+            ILayerGroup early = host.Layers.FindParent(host.NewTileSetArray(0, 0).Guid);
+            host.Selection.SelectLayer(late);
+            host.Selection.SelectLayer(early);
+            Assert.Equal(new[] { 0, 0 }, new[] { panel.FirstFrame, panel.LastFrame });
+
+            panel.LastFrame = 2;
+            host.WaitFor(() => early.Layers.Count == 3);
+            host.Selection.SelectLayer(single);
+            host.Selection.SelectLayer(early);
+            Assert.Equal(new[] { 0, 2, 2 }, new[] { panel.FirstFrame, panel.LastFrame, panel.AvailableFrames });
+        }
+
         [Fact]
         public void DragCountsAsInsideOnlyWithinTheRotatedFrame()
         {
