@@ -314,10 +314,9 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.ViewModels
 
                         if (SnapToNewFrame)
                         {
-                            // This assumes the new frame is not the first in the group. With no
-                            // earlier frame, the index is -1, and the error is caught, logged and
-                            // shown below.
-                            var previousFrame = frameGroup.Layers[frameGroup.Layers.IndexOf(frame) - 1] as IAnnotationLayer;
+                            // The first frame of a group has no earlier frame, so null is passed;
+                            // centring on the new frame does not read it.
+                            var previousFrame = frameGroup.Layers.ElementAtOrDefault(frameGroup.Layers.IndexOf(frame) - 1) as IAnnotationLayer;
                             arrayTomoHelper.MoveViewToFrame(previousFrame, frame, true);
                         }
 

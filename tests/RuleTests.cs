@@ -59,6 +59,15 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Tests
             Assert.Equal(10, host.Viewer.ViewCenter.X.Value.Micrometers, 6);
             Assert.Equal(5, host.Viewer.ViewCenter.Y.Value.Micrometers, 6);
             Assert.Equal(90, host.Viewer.ViewRotation.Degrees, 6);
+
+            // In an emptied group the new frame is the first, with no earlier frame.
+            ILayerGroup frames = host.Layers.FindParent(first.Guid);
+            foreach (ILayer frame in frames.Layers.ToList())
+                host.Layers.DeleteLayer(frame);
+            host.Selection.SelectLayer(frames);
+            host.AddFrame();
+            Assert.Equal(10, host.Viewer.ViewCenter.X.Value.Micrometers, 6);
+            Assert.Equal(-5, host.Viewer.ViewCenter.Y.Value.Micrometers, 6);
         }
 
         [Fact]
