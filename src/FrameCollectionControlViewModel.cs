@@ -183,34 +183,34 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.ViewModels
 
                                     //start by figuring out where the boundaries in the prev (second last) frame are when transformed to the absolute coordinate system
                                     //we only need to project one dimension, since we are pivoting about the center of the frames
-                                    var sndLastFrame = frameGroup.Layers[0] as IAnnotationLayer;
+                                    var firstFrameLayer = frameGroup.Layers[0] as IAnnotationLayer;
                                     // These two read the first and second layers of the group, not
                                     // the two most recent ones, so they only pick the axis to use.
-                                    var lastFrameLayer = frameGroup.Layers[1] as IAnnotationLayer;
+                                    var secondFrameLayer = frameGroup.Layers[1] as IAnnotationLayer;
 
                                     // assuming the stage x/y abs coordinates should be within stage limits but the frame corners might not be, need to convert using X/Y instead of width height if the stage area is primary rotated to certain degrees.
-                                    Point lf_rotated_boundary_first;
-                                    Point lf_rotated_boundary_second;
                                     Point sndlf_rotated_boundary_first;
                                     Point sndlf_rotated_boundary_second;
+                                    Point lf_rotated_boundary_first;
+                                    Point lf_rotated_boundary_second;
                                     // The axis along which the frames advance decides the edge to
                                     // intersect. If X is the larger step, the edge runs along the
                                     // frame height; otherwise it runs along the frame width.
-                                    if (Math.Abs(lastFrameLayer.Origin.X.Value.Micrometers - sndLastFrame.Origin.X.Value.Micrometers) > Math.Abs(lastFrameLayer.Origin.Y.Value.Micrometers - sndLastFrame.Origin.Y.Value.Micrometers))
+                                    if (Math.Abs(secondFrameLayer.Origin.X.Value.Micrometers - firstFrameLayer.Origin.X.Value.Micrometers) > Math.Abs(secondFrameLayer.Origin.Y.Value.Micrometers - firstFrameLayer.Origin.Y.Value.Micrometers))
                                     {
                                         // stage is rotated so use Y instead of height
-                                        lf_rotated_boundary_first = new Point(prevFrame.Origin.X.Value.Micrometers, prevFrame.Origin.Y.Value.Micrometers - frameHeight.Micrometers / 2);
-                                        lf_rotated_boundary_second = new Point(prevFrame.Origin.X.Value.Micrometers, prevFrame.Origin.Y.Value.Micrometers + frameHeight.Micrometers / 2);
-                                        sndlf_rotated_boundary_first = new Point(newPosition.X.Value.Micrometers, newPosition.Y.Value.Micrometers - frameHeight.Micrometers / 2);
-                                        sndlf_rotated_boundary_second = new Point(newPosition.X.Value.Micrometers, newPosition.Y.Value.Micrometers + frameHeight.Micrometers / 2);
+                                        sndlf_rotated_boundary_first = new Point(prevFrame.Origin.X.Value.Micrometers, prevFrame.Origin.Y.Value.Micrometers - frameHeight.Micrometers / 2);
+                                        sndlf_rotated_boundary_second = new Point(prevFrame.Origin.X.Value.Micrometers, prevFrame.Origin.Y.Value.Micrometers + frameHeight.Micrometers / 2);
+                                        lf_rotated_boundary_first = new Point(newPosition.X.Value.Micrometers, newPosition.Y.Value.Micrometers - frameHeight.Micrometers / 2);
+                                        lf_rotated_boundary_second = new Point(newPosition.X.Value.Micrometers, newPosition.Y.Value.Micrometers + frameHeight.Micrometers / 2);
                                     }
                                     else
                                     {
                                         // on frame is straight so use width for x values
-                                        lf_rotated_boundary_first = new Point(prevFrame.Origin.X.Value.Micrometers - frameWidth.Micrometers / 2, prevFrame.Origin.Y.Value.Micrometers);
-                                        lf_rotated_boundary_second = new Point(prevFrame.Origin.X.Value.Micrometers + frameWidth.Micrometers / 2, prevFrame.Origin.Y.Value.Micrometers);
-                                        sndlf_rotated_boundary_first = new Point(newPosition.X.Value.Micrometers - frameWidth.Micrometers / 2, newPosition.Y.Value.Micrometers);
-                                        sndlf_rotated_boundary_second = new Point(newPosition.X.Value.Micrometers + frameWidth.Micrometers / 2, newPosition.Y.Value.Micrometers);
+                                        sndlf_rotated_boundary_first = new Point(prevFrame.Origin.X.Value.Micrometers - frameWidth.Micrometers / 2, prevFrame.Origin.Y.Value.Micrometers);
+                                        sndlf_rotated_boundary_second = new Point(prevFrame.Origin.X.Value.Micrometers + frameWidth.Micrometers / 2, prevFrame.Origin.Y.Value.Micrometers);
+                                        lf_rotated_boundary_first = new Point(newPosition.X.Value.Micrometers - frameWidth.Micrometers / 2, newPosition.Y.Value.Micrometers);
+                                        lf_rotated_boundary_second = new Point(newPosition.X.Value.Micrometers + frameWidth.Micrometers / 2, newPosition.Y.Value.Micrometers);
                                     }
 
                                     // Code to rotate at a point - use for both the boundary points - One frame has not been rotated matrix style, so do the matrix style rotation here
@@ -218,19 +218,19 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.ViewModels
                                     // WPF Matrix.RotateAt takes degrees and turns each edge point
                                     // about its own frame centre by that frame's rotation.
                                     matrix.RotateAt(prevFrame.Rotation.Degrees, prevFrame.Origin.X.Value.Micrometers, prevFrame.Origin.Y.Value.Micrometers);
-                                    lf_rotated_boundary_first = matrix.Transform(lf_rotated_boundary_first);
-                                    lf_rotated_boundary_second = matrix.Transform(lf_rotated_boundary_second);
+                                    sndlf_rotated_boundary_first = matrix.Transform(sndlf_rotated_boundary_first);
+                                    sndlf_rotated_boundary_second = matrix.Transform(sndlf_rotated_boundary_second);
 
                                     matrix = Matrix.Identity;
                                     matrix.RotateAt(lastFrame.Rotation.Degrees, newPosition.X.Value.Micrometers, newPosition.Y.Value.Micrometers);// rotate the lastFrame by its angle
-                                    sndlf_rotated_boundary_first = matrix.Transform(sndlf_rotated_boundary_first);
-                                    sndlf_rotated_boundary_second = matrix.Transform(sndlf_rotated_boundary_second);
+                                    lf_rotated_boundary_first = matrix.Transform(lf_rotated_boundary_first);
+                                    lf_rotated_boundary_second = matrix.Transform(lf_rotated_boundary_second);
 
                                     //next, calculate the intersection to find out where the edge (of the projected last frame) is now
                                     //using the parametric formulas of lines to solve the intersection
 
-                                    Point commonPoint = FindIntersectionOf2Lines(lf_rotated_boundary_first, lf_rotated_boundary_second,
-                                        sndlf_rotated_boundary_first, sndlf_rotated_boundary_second);
+                                    Point commonPoint = FindIntersectionOf2Lines(sndlf_rotated_boundary_first, sndlf_rotated_boundary_second,
+                                        lf_rotated_boundary_first, lf_rotated_boundary_second);
 
                                     //finally, calculate the relative delta 
                                     //this time we are rotating with the newFrameToBe, rotation = the relative delta we want
