@@ -773,13 +773,13 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.ViewModels
             {
                 return null;
             }
-            LayerData layer = frameParameters.Layers.FirstOrDefault(item => item.ParentLayerGuid == currentTileSetArrayGroupGuid);
-            if (layer == null)
+            LayerData layerData = frameParameters.Layers.FirstOrDefault(item => item.ParentLayerGuid == currentTileSetArrayGroupGuid);
+            if (layerData == null)
             {
                 return null;
             }
             IEnumerable<ILayer> allLayers = layersManagerService.GetAllLayers();
-            ILayer tilesetLayer = allLayers.FirstOrDefault(layer1 => layer1.Guid == layer.LayerGuid);
+            ILayer tilesetLayer = allLayers.FirstOrDefault(layer => layer.Guid == layerData.LayerGuid);
             return tilesetLayer as ITileLayer;
         }
 
