@@ -316,10 +316,9 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.ViewModels
         
         private Point GetPointFromPosition(Position position)
         {
-            Length xLength = (Length)position.X;
             // Both coordinates are taken in meters, which matches the units used when the drag
             // positions are built.
-            return new Point(xLength.Meters, position.Y.Value.Meters);
+            return new Point(position.X.Value.Meters, position.Y.Value.Meters);
         }
     }
 }
